@@ -265,9 +265,9 @@ namespace NvmlGpuLib
                     try
                     {
                         nvmlPciInfo_t pci = nvGpu.GetPciInfo();
-                        // Built from the fixed 16-character legacy buffer. Any trailing NUL
-                        // characters after the address are copied into the string as well.
-                        gpuInfo.BusID = new string(pci.busIdLegacy);
+                        // Built from the fixed 16-character legacy buffer, without the NUL
+                        // characters that pad it after the address.
+                        gpuInfo.BusID = new string(pci.busIdLegacy).TrimEnd('\0');
                     }
                     catch (Exception ex)
                     {                       

@@ -91,15 +91,15 @@ namespace NvmlGpuLib
     /// </summary>
     public struct nvmlPciInfo_t
     {   
-        public uint bus;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]  
-        public char[] busId; 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]  
         public char[] busIdLegacy; 
-        public uint device; 
         public uint domain;
+        public uint bus;
+        public uint device; 
         public uint pciDeviceId;
         public uint pciSubSystemId;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]  
+        public char[] busId; 
     };
 
     /// <summary>

@@ -17,13 +17,13 @@ enum {
 
 /* Laid out as src/Nvml.cs declares them, one byte a char. */
 typedef struct {
-    unsigned int bus;
-    char busId[32];
     char busIdLegacy[16];
-    unsigned int device;
     unsigned int domain;
+    unsigned int bus;
+    unsigned int device;
     unsigned int pciDeviceId;
     unsigned int pciSubSystemId;
+    char busId[32];
 } nvmlPciInfo_t;
 
 typedef struct {

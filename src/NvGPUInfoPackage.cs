@@ -219,65 +219,71 @@ namespace NvmlGpuLib
 
                 // Sized before the loop so that slot i holds the card at NVML index i.
                 this.GpuList = new NvidiaGPUInfoPackageGpuEntry[gpuCount];
-                for (uint i =0; i< gpuCount;i++ )
+                try
                 {
-                    NvidiaGPUInfoPackageGpuEntry gpuInfo = new NvidiaGPUInfoPackageGpuEntry();
-
-                    // A one-slot array whose only element is left null. Because the item attribute
-                    // sets IsNullable = false, the null slot is left out of the XML.
-                    NvidiaGPUInfoPackageGpuEntryProcesses[] Processes = new NvidiaGPUInfoPackageGpuEntryProcesses[1];
-
-                    gpuInfo.Processes = Processes;
-
-                    NvidiaGPUInfoPackageGpuEntryEccErrors EccErrors = new NvidiaGPUInfoPackageGpuEntryEccErrors();
-                    gpuInfo.EccErrors = EccErrors;
-
-                    // Index-based label, for example "GPU0" for the first device. It is stable
-                    // only while NVML keeps the same device order.
-                    gpuInfo.GpuID = "GPU" + i;
-
-                    // The NvGpu constructor throws if the handle or name cannot be read. This call
-                    // is outside the try blocks, so that exception leaves GetGpuInfo, and
-                    // SaveToXml calls GetGpuInfo before its own try.
-                    NvGpu nvGpu = new NvGpu(i);
-
-                    gpuInfo.BrandName = nvGpu.Name;
-
-                    uint temperature = nvGpu.GetTemperature();
-                    // GetTemperature also throws on failure and is not wrapped here either.
-                    gpuInfo.GpuTemperaturend = nvGpu.GetTemperature();
-
-
-                    // A failed utilization read is logged and the entry keeps 0 for both rates, so
-                    // one unsupported query does not drop the card.
-                    try
+                    for (uint i =0; i< gpuCount;i++ )
                     {
-                        nvmlUtilization_t rates = nvGpu.GetUtilization();
-                        gpuInfo.GpuUtilizationRates = rates.gpu; ;
-                        gpuInfo.MemoryUtilizationRates = rates.memory;
-                    }
-                    catch (Exception ex)
-                    {
-                        AswmEntDebug.WriteLine(ex.Message, DebugSource.General);
-                        Console.WriteLine(ex.Message);
-                    }
+                        NvidiaGPUInfoPackageGpuEntry gpuInfo = new NvidiaGPUInfoPackageGpuEntry();
 
-                    try
-                    {
-                        nvmlPciInfo_t pci = nvGpu.GetPciInfo();
-                        // Built from the fixed 16-character legacy buffer, without the NUL
-                        // characters that pad it after the address.
-                        gpuInfo.BusID = new string(pci.busIdLegacy).TrimEnd('\0');
-                    }
-                    catch (Exception ex)
-                    {                       
-                        Console.WriteLine(ex.Message);
-                    }
+                        // A one-slot array whose only element is left null. Because the item attribute
+                        // sets IsNullable = false, the null slot is left out of the XML.
+                        NvidiaGPUInfoPackageGpuEntryProcesses[] Processes = new NvidiaGPUInfoPackageGpuEntryProcesses[1];
 
-                    GpuList[i] = gpuInfo;
+                        gpuInfo.Processes = Processes;
+
+                        NvidiaGPUInfoPackageGpuEntryEccErrors EccErrors = new NvidiaGPUInfoPackageGpuEntryEccErrors();
+                        gpuInfo.EccErrors = EccErrors;
+
+                        // Index-based label, for example "GPU0" for the first device. It is stable
+                        // only while NVML keeps the same device order.
+                        gpuInfo.GpuID = "GPU" + i;
+
+                        // The NvGpu constructor throws if the handle or name cannot be read. This call
+                        // is outside the try blocks, so that exception leaves GetGpuInfo, and
+                        // SaveToXml calls GetGpuInfo before its own try.
+                        NvGpu nvGpu = new NvGpu(i);
+
+                        gpuInfo.BrandName = nvGpu.Name;
+
+                        uint temperature = nvGpu.GetTemperature();
+                        // GetTemperature also throws on failure and is not wrapped here either.
+                        gpuInfo.GpuTemperaturend = nvGpu.GetTemperature();
+
+
+                        // A failed utilization read is logged and the entry keeps 0 for both rates, so
+                        // one unsupported query does not drop the card.
+                        try
+                        {
+                            nvmlUtilization_t rates = nvGpu.GetUtilization();
+                            gpuInfo.GpuUtilizationRates = rates.gpu; ;
+                            gpuInfo.MemoryUtilizationRates = rates.memory;
+                        }
+                        catch (Exception ex)
+                        {
+                            AswmEntDebug.WriteLine(ex.Message, DebugSource.General);
+                            Console.WriteLine(ex.Message);
+                        }
+
+                        try
+                        {
+                            nvmlPciInfo_t pci = nvGpu.GetPciInfo();
+                            // Built from the fixed 16-character legacy buffer, without the NUL
+                            // characters that pad it after the address.
+                            gpuInfo.BusID = new string(pci.busIdLegacy).TrimEnd('\0');
+                        }
+                        catch (Exception ex)
+                        {                       
+                            Console.WriteLine(ex.Message);
+                        }
+
+                        GpuList[i] = gpuInfo;
+                    }
                 }
-                // Reached only when every device query above returns normally.
-                Nvml.nvmlShutdown();
+                finally
+                {
+                    // Also reached when a device query above throws, so NVML is shut down either way.
+                    Nvml.nvmlShutdown();
+                }
             }
         }
 

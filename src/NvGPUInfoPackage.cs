@@ -371,9 +371,11 @@ namespace NvmlGpuLib
                 xsn.Add("", "");
                 XmlSerializer xs = new XmlSerializer(typeof(NvidiaGPUInfoPackage));
                 // The StreamWriter overwrites an existing file with UTF-8 text.
-                TextWriter tw = new StreamWriter(fileName);
-                xs.Serialize(tw, this, xsn);
-                tw.Close();
+                using (TextWriter tw = new StreamWriter(fileName))
+                {
+                    xs.Serialize(tw, this, xsn);
+                    tw.Close();
+                }
 
                 AswmEntDebug.WriteLine("NvmlGpuInfo: SaveToXML OK");
                 return true;

@@ -239,7 +239,7 @@ namespace NvmlGpuLib
                         gpuInfo.GpuID = "GPU" + i;
 
                         // The NvGpu constructor throws if the handle or name cannot be read. This call
-                        // is outside the try blocks, so that exception leaves GetGpuInfo, and
+                        // is outside the catch blocks, so that exception leaves GetGpuInfo, and
                         // SaveToXml calls GetGpuInfo before its own try.
                         NvGpu nvGpu = new NvGpu(i);
 

@@ -45,10 +45,10 @@ namespace NvmlGpuLib
         public static extern nvmlReturn_t nvmlDeviceGetPciInfo_v3(nint device, out nvmlPciInfo_t pci);
 
         [DllImport(NVML_DLL, EntryPoint = "nvmlDeviceGetClockInfo")]
-        public static extern nvmlReturn_t nvmlDeviceGetClockInfo(nint device, nvmlClockType_t type, out uint clcok);
+        public static extern nvmlReturn_t nvmlDeviceGetClockInfo(nint device, nvmlClockType_t type, out uint clock);
 
         [DllImport(NVML_DLL, EntryPoint = "nvmlDeviceGetMaxClockInfo")]
-        public static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(nint device, nvmlClockType_t type, out uint clcok);
+        public static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(nint device, nvmlClockType_t type, out uint clock);
         
     }
 

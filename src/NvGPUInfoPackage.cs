@@ -227,12 +227,9 @@ namespace NvmlGpuLib
 
                         // A one-slot array whose only element is left null. Because the item attribute
                         // sets IsNullable = false, the null slot is left out of the XML.
-                        NvidiaGPUInfoPackageGpuEntryProcesses[] Processes = new NvidiaGPUInfoPackageGpuEntryProcesses[1];
+                        gpuInfo.Processes = new NvidiaGPUInfoPackageGpuEntryProcesses[1];
 
-                        gpuInfo.Processes = Processes;
-
-                        NvidiaGPUInfoPackageGpuEntryEccErrors EccErrors = new NvidiaGPUInfoPackageGpuEntryEccErrors();
-                        gpuInfo.EccErrors = EccErrors;
+                        gpuInfo.EccErrors = new NvidiaGPUInfoPackageGpuEntryEccErrors();
 
                         // Index-based label, for example "GPU0" for the first device. It is stable
                         // only while NVML keeps the same device order.
@@ -255,7 +252,7 @@ namespace NvmlGpuLib
                         try
                         {
                             nvmlUtilization_t rates = nvGpu.GetUtilization();
-                            gpuInfo.GpuUtilizationRates = rates.gpu; ;
+                            gpuInfo.GpuUtilizationRates = rates.gpu;
                             gpuInfo.MemoryUtilizationRates = rates.memory;
                         }
                         catch (Exception ex)

@@ -242,7 +242,6 @@ namespace NvmlGpuLib
 
                         gpuInfo.BrandName = nvGpu.Name;
 
-                        uint temperature = nvGpu.GetTemperature();
                         // GetTemperature also throws on failure and is not wrapped here either.
                         gpuInfo.GpuTemperaturend = nvGpu.GetTemperature();
 

@@ -31,7 +31,7 @@ namespace NvmlGpuLib
                 throw new Exception("Unable to get device by handle: " + result);
             }
 
-            System.Text.StringBuilder name = new StringBuilder((int)MAX_NAME_LENGTH);
+            StringBuilder name = new StringBuilder((int)MAX_NAME_LENGTH);
             result = Nvml.nvmlDeviceGetName(_handle, name, MAX_NAME_LENGTH);
             // Name is assigned before the result check, but an instance never escapes if that
             // check throws.

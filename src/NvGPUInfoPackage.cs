@@ -370,7 +370,6 @@ namespace NvmlGpuLib
                 using (TextWriter tw = new StreamWriter(fileName))
                 {
                     xs.Serialize(tw, this, xsn);
-                    tw.Close();
                 }
 
                 AswmEntDebug.WriteLine("NvmlGpuInfo: SaveToXML OK");
